@@ -309,7 +309,7 @@ namespace DNSSPServer
                         }
                         else
                         {
-                            setMicState(DgnMicStateConstants.DgnMicState_On);
+                            setMicState(DgnMicStateConstants.DgnMicStateOn);
                         }
                     }
                     else if (data.Operation == OpProxyData.ProxyOperation.MicOffAck)

@@ -96,7 +96,9 @@ namespace DNSSPServer
         private void GetRunningMutex()
         {
             MutexSecurity mutexSecurity = new MutexSecurity();
-            mutexSecurity.AddAccessRule(new MutexAccessRule(GetUserID(), MutexRights.Synchronize, AccessControlType.Allow));
+            // Mono maps no "domain\user" account and throws; the mutex is then made with no rule.
+            try { mutexSecurity.AddAccessRule(new MutexAccessRule(GetUserID(), MutexRights.Synchronize, AccessControlType.Allow)); }
+            catch (IdentityNotMappedException) { }
 
             bool granted;
             // With initiallyOwned true, the out flag is true only when this call created the
@@ -115,7 +117,8 @@ namespace DNSSPServer
         private void GetMicStateEvent()
         {
             EventWaitHandleSecurity connectSecurity = new EventWaitHandleSecurity();
-            connectSecurity.AddAccessRule(new EventWaitHandleAccessRule(GetUserID(), EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
+            try { connectSecurity.AddAccessRule(new EventWaitHandleAccessRule(GetUserID(), EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow)); }
+            catch (IdentityNotMappedException) { }
 
             bool granted;
             // Manual reset and initially unsignaled; false from the out flag means the event
