@@ -147,8 +147,9 @@ namespace DNSSPServer.Tests
             server.ConnectEvent.Reset();
             try
             {
-                ServerFixture.WaitFor(() => server.Send("PUT", "MicState/ON").Item1 == HttpStatusCode.Gone);
-                Assert.Equal(ok(""), server.Send("GET", "Speaker"));
+                // Queued work delays the 2 s heartbeat, so only calls that queue nothing poll here.
+                ServerFixture.WaitFor(() => server.Send("GET", "Speaker").Item2 == "");
+                Assert.Equal(HttpStatusCode.Gone, server.Send("PUT", "MicState/ON").Item1);
             }
             finally
             {
