@@ -40,6 +40,12 @@ namespace DNSSPServer.Tests
         }
 
         [Fact]
+        public void Connect_GivesTheEngineTheClientPort()
+        {
+            Assert.Equal((object)18080, StandInEngine.Options[DgnEngineOptionConstants.DgnEngineOption_ClientPort]);
+        }
+
+        [Fact]
         public void IsSpeakerLoaded_IgnoresCase()
         {
             Assert.Equal(ok("True"), server.Send("GET", "Speaker/ALICE/IsLoaded"));
