@@ -88,9 +88,10 @@ namespace DNSSPServer
                 string exe = servicePath + "\\" + sRegExe;
                 // Launch elevated
                 tracer.TraceEvent(TraceEventType.Information, 1, @"DNSSPServer: Performing elevated registration: ""{0} {1}""", exe, sArgs);
-                // The helper's result is cast to RegError and used only in the trace below.
+                // The helper's result is cast to RegError; only RegError_NoError counts as success.
                 RegError ret = (RegError)miscServices.LaunchProcess(exe, sArgs, servicePath, true);
                 tracer.TraceEvent(TraceEventType.Information, 1, @"DNSSPServer: Elevated registration returned: {0}", ret);
+                success = ret == RegError.RegError_NoError;
             }
             catch (Exception ex)
             {

@@ -42,7 +42,7 @@ namespace DNSSPServer.Tests
             TraceSource tracer = new TraceSource("test", SourceLevels.All);
             tracer.Listeners.Add(new TextWriterTraceListener(log));
 
-            Register.ConfigureAccess(new LoadedSettings(), tracer, Register.RegType.All);
+            Assert.True(Register.ConfigureAccess(new LoadedSettings(), tracer, Register.RegType.All));
 
             tracer.Flush();
             Assert.Contains(@"dnsspregister.exe /r """ + Environment.UserDomainName + @"\" + Environment.UserName + @""" /a /p 18080", log.ToString());
