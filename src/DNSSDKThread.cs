@@ -43,13 +43,13 @@ namespace DNSSPServer
         bool isConnectedToDNS; // protected by lockDNSConnections
         int samplesPerSecond = 22050; // DNS requires 11025 or 22050
         /// <summary>
-        /// True between a successful AudioSourceEnable and the matching AudioSourceDisable; gates
-        /// pushes, gaps and close.
+        /// True between a successful AudioSourceEnable and the matching AudioSourceDisable or a
+        /// disconnect; gates pushes, gaps and close.
         /// </summary>
         bool isAudioSourceEnabled;
         /// <summary>
         /// Set when closeAudioSource pushes end-of-data; while true, audio and gap items are
-        /// dropped until disableAudioSource clears it.
+        /// dropped until disableAudioSource or a disconnect clears it.
         /// </summary>
         bool isWaitingForEndOfData;
         /// <summary>
@@ -180,20 +180,22 @@ namespace DNSSPServer
             eventStarted.Set();
             WaitHandle[] wait_handles = { eventStop, eventOpProxyAvailable };
             int wait_rc;
+            Stopwatch watchHeartbeat = Stopwatch.StartNew();
 
             do
             {
-                // A timeout means neither event fired within 2 s and serves as the heartbeat; a
-                // result of 1 means queued work.
+                // A timeout means neither event fired within 2 s; a result of 1 means queued work.
+                // The heartbeat runs on a timeout or once 2 s have passed since the last one, so
+                // steady queued work does not hold it off.
                 wait_rc = WaitHandle.WaitAny(wait_handles, 2000 /* 2 sec */);
 
-                if (wait_rc == WaitHandle.WaitTimeout)
+                if (wait_rc == WaitHandle.WaitTimeout || (wait_rc == 1 && watchHeartbeat.ElapsedMilliseconds >= 2000))
                 {
                     // 2 second heartbeat
-
+                    watchHeartbeat.Restart();
                     checkDNSAlive();
                 }
-                else if (wait_rc == 1)
+                if (wait_rc == 1)
                 {
                     // While disconnected, queued items stay in the queue; because the event has
                     // already been consumed, they are handled only after a later signal arrives
@@ -640,6 +642,8 @@ namespace DNSSPServer
                 {
                     unregister();
                     isConnectedToDNS = false;
+                    isAudioSourceEnabled = false;
+                    isWaitingForEndOfData = false;
 
                     tracer.TraceEvent(TraceEventType.Information, 1,
                         "DNSSDKThread.disconnectFromDNS(disconnected)");

@@ -150,18 +150,23 @@ namespace DNSSPServer.Tests
         [Fact]
         public void EngineGone_AnswersGone_UntilItIsBack()
         {
+            micOn();
             server.ConnectEvent.Reset();
             try
             {
-                // Queued work delays the 2 s heartbeat, so only calls that queue nothing poll here.
                 ServerFixture.WaitFor(() => server.Send("GET", "Speaker").Item2 == "");
                 Assert.Equal(HttpStatusCode.Gone, server.Send("PUT", "MicState/ON").Item1);
+                // The engine that comes back is a new one, with no audio source open.
+                StandInEngine.IsAudioSourceEnabled = false;
+                StandInEngine.MicState = DgnMicStateConstants.DgnMicStateOff;
             }
             finally
             {
                 server.ConnectEvent.Set();
             }
             ServerFixture.WaitFor(() => server.Send("GET", "Speaker").Item2 == "Alice");
+            server.Send("PUT", "MicState/ON");
+            ServerFixture.WaitFor(() => StandInEngine.IsAudioSourceEnabled);
         }
     }
 }
