@@ -18,7 +18,7 @@ namespace DNSSPServer
     {
         /// <summary>
         /// Timer callbacks run on thread-pool threads while BytesReceived runs on the caller's
-        /// thread, and both read and write the same NetStatData fields.
+        /// thread, and both read and write the same NetStatData fields, under a lock on that object.
         /// </summary>
         private TraceSource tracer;
         private DgnSPService.AppSettings appSettings;
@@ -112,13 +112,16 @@ namespace DNSSPServer
             if (!isMonitoring || disposed)
                 return;
 
-            // Both counters grow here; the stat timer clears only windowBytes after each report.
-            data.totalBytes += (ulong)bytes;
-            data.windowBytes += (ulong)bytes;
+            lock (data)
+            {
+                // Both counters grow here; the stat timer clears only windowBytes after each report.
+                data.totalBytes += (ulong)bytes;
+                data.windowBytes += (ulong)bytes;
 
-            // Any packet ends a run of silence, so AudioDataGap can be queued again only after
-            // another numAtGapGaps timeouts in a row.
-            data.numPacketGaps = 0;
+                // Any packet ends a run of silence, so AudioDataGap can be queued again only after
+                // another numAtGapGaps timeouts in a row.
+                data.numPacketGaps = 0;
+            }
             // Setting Interval on an enabled System.Timers.Timer restarts its countdown, so each
             // packet pushes the next gap timeout a full maxPacketGap_ms away.
             timerGapWindow.Interval = (double)maxPacketGap_ms;
@@ -140,22 +143,30 @@ namespace DNSSPServer
 
         private void OnStatWindowTimerElapsed(object source, ElapsedEventArgs e)
         {
-            Log("Info: NetStats: [Interval={0}s, {1}Bps, Total={2}Bps]", 
-                data.window_ms/1000, 
-                data.WindowBytesPerSecond, 
-                data.TotalBytesPerSecond);
-            // Cleared after the report, so each window counts only its own bytes.
-            data.windowBytes = 0;
+            lock (data)
+            {
+                Log("Info: NetStats: [Interval={0}s, {1}Bps, Total={2}Bps]", 
+                    data.window_ms/1000, 
+                    data.WindowBytesPerSecond, 
+                    data.TotalBytesPerSecond);
+                // Cleared after the report, so each window counts only its own bytes.
+                data.windowBytes = 0;
+            }
         }
 
         private void OnGapWindowTimerElapsed(object source, ElapsedEventArgs e)
         {
             // The pre-increment counts consecutive timeouts; with 5000 ms it logs 5s, 10s, 15s and
             // so on.
-            Log("Warning: NetStats: No audio data for {0}s", (maxPacketGap_ms/1000)*(++data.numPacketGaps));
+            int numPacketGaps;
+            lock (data)
+            {
+                numPacketGaps = ++data.numPacketGaps;
+            }
+            Log("Warning: NetStats: No audio data for {0}s", (maxPacketGap_ms/1000)*numPacketGaps);
             // Equality rather than >= queues the pause only once per silent run, even though the
             // counter keeps rising until a packet resets it.
-            if (data.numPacketGaps == numAtGapGaps)
+            if (numPacketGaps == numAtGapGaps)
             {
                 // queue operation to pause microphone (SRReleaseMic)
                 // see defect# 292243
