@@ -78,9 +78,10 @@ namespace DNSSPServer
 
                 if (use_console_window)
                 {
-                    // Waits for a line reading exactly Q; the finally block then stops the server.
+                    // Waits for a line reading exactly Q or the end of the input; the finally
+                    // block then stops the server.
                     Console.WriteLine("Type 'Q<ENTER>' to terminate");
-                    while (Console.ReadLine() != "Q");
+                    while (Console.ReadLine() is string line && line != "Q");
                 }
                 else
                 {
@@ -92,10 +93,14 @@ namespace DNSSPServer
                 }
             }
             catch (Exception e) { 
-                // Outside console mode the exception is swallowed with no output.
+                // Outside console mode the exception is rethrown, so the process ends as failed.
                 if (use_console_window)
                 {
                     Console.WriteLine("Error: Exception starting Web Server {0}",e.ToString());
+                }
+                else
+                {
+                    throw;
                 }
             }
             finally
