@@ -20,6 +20,8 @@ namespace DNSSPServer.Tests
             server.Send("PUT", "MicState/OFF");
             ServerFixture.WaitFor(() => !StandInEngine.IsAudioSourceEnabled);
             StandInEngine.MicState = DgnMicStateConstants.DgnMicStateOff;
+            // The service clears its own audio flag just after the engine's, so wait for it too.
+            ServerFixture.WaitFor(() => server.Send("GET", "MicState").Item2 == "OFF");
         }
 
         Tuple<HttpStatusCode, string> ok(string body)
