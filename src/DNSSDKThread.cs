@@ -187,9 +187,9 @@ namespace DNSSPServer
                 // A timeout means neither event fired within 2 s; a result of 1 means queued work.
                 // The heartbeat runs on a timeout or once 2 s have passed since the last one, so
                 // steady queued work does not hold it off.
-                wait_rc = WaitHandle.WaitAny(wait_handles, 2000 /* 2 sec */);
+                wait_rc = WaitHandle.WaitAny(wait_handles, SyncMgr.DNSAlivePollFreq_ms);
 
-                if (wait_rc == WaitHandle.WaitTimeout || (wait_rc == 1 && watchHeartbeat.ElapsedMilliseconds >= 2000))
+                if (wait_rc == WaitHandle.WaitTimeout || (wait_rc == 1 && watchHeartbeat.ElapsedMilliseconds >= SyncMgr.DNSAlivePollFreq_ms))
                 {
                     // 2 second heartbeat
                     watchHeartbeat.Restart();

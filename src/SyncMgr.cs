@@ -25,7 +25,7 @@ namespace DNSSPServer
         private const string DDWIN_SPSERVER_IGNORE_MIC_STATE_EVENT = DDWIN_UNIQUE_PREFIX + "SP Server Ignore Mic State";
 
         /// <summary>
-        /// The period at which WebServerThread polls IsDNSAlive.
+        /// The period at which WebServerThread and the DNSSDKThread heartbeat poll IsDNSAlive.
         /// </summary>
         public const int DNSAlivePollFreq_ms = 2000;
 
