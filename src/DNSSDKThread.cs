@@ -206,7 +206,6 @@ namespace DNSSPServer
                     }
                 }
 
-                int msg_count = 0;
                 while (true)
                 {
                     NativeMessage msg;
@@ -219,8 +218,6 @@ namespace DNSSPServer
                     {
                         break;
                     }
-
-                    msg_count++;
 
                     TranslateMessage(ref msg);
                     DispatchMessage(ref msg);
@@ -533,7 +530,7 @@ namespace DNSSPServer
         /// </summary>
         private void checkDNSAlive()
         {
-            bool dnsAlive = SyncMgr.IsDNSAlive(tracer /* must be called from worker interenalThread */);
+            bool dnsAlive = SyncMgr.IsDNSAlive(tracer /* must be called from the worker thread */);
 
             tracer.TraceEvent(TraceEventType.Verbose, 1,
                 "DNSSDKThread.checkDNSAlive: DNS Alive = {0}, Connected = {1}", dnsAlive, isConnectedToDNS);
@@ -716,7 +713,7 @@ namespace DNSSPServer
 
             string sTraceMsg = string.Format("DNSSDKThread.onDgnMic_MicStateChanged({0})", dnsMicState);
 
-            if (SyncMgr.IsIgnoringMicStateChanges(tracer /* must be called from worker interenalThread */))
+            if (SyncMgr.IsIgnoringMicStateChanges(tracer /* must be called from the worker thread */))
             {
                 string sIgnore = sTraceMsg + " Ignored by DNS request";
 
