@@ -60,7 +60,7 @@ namespace DNSSPServer
         {
             SyncMgr syncMgr = null;
             WebServerThread webServerThread = null;
-            Thread intpWebServerThread = null;
+            Thread threadWebServer = null;
 
             try
             {
@@ -73,8 +73,8 @@ namespace DNSSPServer
                 syncMgr.GetSyncObjects();
 
                 webServerThread = new WebServerThread(use_console_window);
-                intpWebServerThread = new Thread(new ThreadStart(webServerThread.Run));
-                intpWebServerThread.Start();
+                threadWebServer = new Thread(new ThreadStart(webServerThread.Run));
+                threadWebServer.Start();
 
                 if (use_console_window)
                 {
@@ -87,8 +87,8 @@ namespace DNSSPServer
                 {
                     // Blocks until the web server thread exits by itself; clearing both references
                     // makes finally skip Stop and the second Join.
-                    intpWebServerThread.Join();
-                    intpWebServerThread = null;
+                    threadWebServer.Join();
+                    threadWebServer = null;
                     webServerThread = null;
                 }
             }
@@ -110,9 +110,9 @@ namespace DNSSPServer
                     webServerThread.Stop();
                 }
 
-                if (intpWebServerThread != null)
+                if (threadWebServer != null)
                 {
-                    intpWebServerThread.Join();
+                    threadWebServer.Join();
                 }
 
                 if (syncMgr != null)
