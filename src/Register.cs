@@ -10,7 +10,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using DNSSPServer;
 using DgnSPService;
 
 namespace DNSSPServer
@@ -61,8 +60,8 @@ namespace DNSSPServer
             try
             {
                 DragonService dragonService = new DragonService();
-                IDragonService dragonService2 = (IDragonService)dragonService;
-                IDgnMiscServices miscServices = dragonService2.GetMiscServices();
+                IDragonService dragonServiceInterface = (IDragonService)dragonService;
+                IDgnMiscServices miscServices = dragonServiceInterface.GetMiscServices();
 
                 // Launch registration program and wait for it to complete.
                 Collection<string> args = new Collection<string>();
