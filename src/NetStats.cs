@@ -62,7 +62,7 @@ namespace DNSSPServer
             timerStatWindow = new System.Timers.Timer();
             timerStatWindow.Elapsed += new ElapsedEventHandler(OnStatWindowTimerElapsed);
             timerStatWindow.AutoReset = true;
-            timerStatWindow.Interval = (double)timerStatWindow_ms;
+            timerStatWindow.Interval = timerStatWindow_ms;
             // Both timers are created stopped; only StartMonitoring enables them.
             timerStatWindow.Enabled = false;
 
@@ -71,7 +71,7 @@ namespace DNSSPServer
             timerGapWindow.AutoReset = true;
             // The gap timer's period equals the maximum allowed gap, and AutoReset makes it keep
             // firing every period for as long as no packet arrives.
-            timerGapWindow.Interval = (double)maxPacketGap_ms;
+            timerGapWindow.Interval = maxPacketGap_ms;
             timerGapWindow.Enabled = false;
         }
 
@@ -124,7 +124,7 @@ namespace DNSSPServer
             }
             // Setting Interval on an enabled System.Timers.Timer restarts its countdown, so each
             // packet pushes the next gap timeout a full maxPacketGap_ms away.
-            timerGapWindow.Interval = (double)maxPacketGap_ms;
+            timerGapWindow.Interval = maxPacketGap_ms;
             watchPacketGap.Stop();
 
             // Example: with a 5000 ms maximum and 7300 ms since the last packet, this logs gap=7s
