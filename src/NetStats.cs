@@ -143,15 +143,17 @@ namespace DNSSPServer
 
         private void OnStatWindowTimerElapsed(object source, ElapsedEventArgs e)
         {
+            string report;
             lock (data)
             {
-                Log("Info: NetStats: [Interval={0}s, {1}Bps, Total={2}Bps]", 
+                report = string.Format("Info: NetStats: [Interval={0}s, {1}Bps, Total={2}Bps]", 
                     data.window_ms/1000, 
                     data.WindowBytesPerSecond, 
                     data.TotalBytesPerSecond);
                 // Cleared after the report, so each window counts only its own bytes.
                 data.windowBytes = 0;
             }
+            Log(report);
         }
 
         private void OnGapWindowTimerElapsed(object source, ElapsedEventArgs e)
